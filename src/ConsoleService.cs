@@ -226,6 +226,7 @@ namespace CloudPrinter
 
             if (login())
             {
+                cacheDepartments();
                 File.WriteAllText(CREDENTIALSPATH, tenantText + "\n"
     + userText + "\n"
     + '©' + Encrypt(passwordText) + "\n"
@@ -247,8 +248,6 @@ namespace CloudPrinter
             else if (!ResetFrx(FRX_INVOICE_PATH)) log("PosInvoice.frx download failed !!");
             if (File.Exists(FRX_ORDER_PATH)) log("PosOrder.frx already exists so download skipped");
             else if (!ResetFrx(FRX_ORDER_PATH)) log("PosOrder.frx download failed !!");
-
-            cacheDepartments();
 
             if (WebSocketActive)
             {
