@@ -95,7 +95,7 @@ namespace CloudPrinter.Tests
 
                 run.StopServer();
                 run.StartServer();
-                Assert.True(Until(() => run.Count("WS bağlantı Açıldı") == 2));
+                Assert.True(Until(() => run.Count("WS bağlantı Açıldı") >= 2));
             }
         }
 

@@ -31,6 +31,7 @@ bool IsPending(JsonNode row)
 {
     lock (printed) return row[key] == null || !printed.Contains(row[key].ToString());
 }
+// A where value as the server compares it: true and false as 1 and 0.
 string Flag(JsonNode value) => value is JsonValue v && v.TryGetValue(out bool b) ? (b ? "1" : "0") : value?.ToString();
 async Task<JsonObject> Body(HttpRequest request) => JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()).AsObject();
 
