@@ -59,8 +59,8 @@ namespace FastReport
                     var source = (string)band.Attribute("DataSource");
                     if (source == null)
                         lines.Add(Fill(band, null));
-                    else if (tables.TryGetValue(source, out var table) && table != null)
-                        foreach (DataRow row in table.Rows) lines.Add(Fill(band, row));
+                    else if (Table(source) != null)
+                        foreach (DataRow row in Table(source).Rows) lines.Add(Fill(band, row));
                 }
                 PreparedPages.Add(lines);
             }
@@ -70,7 +70,8 @@ namespace FastReport
         {
             var texts = band.Descendants("TextObject").Select(t => Regex.Replace((string)t.Attribute("Text") ?? "", @"\[(\w+)\.(\w+)\]", m =>
             {
-                var row = bandRow != null && bandRow.Table == Table(m.Groups[1].Value) ? bandRow : Table(m.Groups[1].Value)?.Rows.Cast<DataRow>().FirstOrDefault();
+                var table = Table(m.Groups[1].Value);
+                var row = bandRow != null && bandRow.Table == table ? bandRow : table?.Rows.Cast<DataRow>().FirstOrDefault();
                 return row != null && row.Table.Columns.Contains(m.Groups[2].Value) ? row[m.Groups[2].Value].ToString() : "";
             }));
             return string.Join(" ", texts);
