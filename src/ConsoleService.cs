@@ -360,12 +360,13 @@ namespace CloudPrinter
                                             string customPrintText = (string)check[0]["CUSTOMPRINTTEXT"];
                                             if (!string.IsNullOrEmpty(customPrintText))
                                             {
+                                                if (type != 0) continue;
                                                 using (var helper = new PrintHelper(printer, customPrintText))
                                                 {
                                                     helper.Print();
                                                 }
                                                 markAsPrinted(loginToken, (string)check[0][C_FISCOUNTER]);
-                                                continue;
+                                                break;
                                             }
 
                                             if (!string.IsNullOrEmpty((string)check[0]["CHECKOTHERPRINTERS"]) && type == 0)

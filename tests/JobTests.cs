@@ -1,5 +1,7 @@
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using static CloudPrinter.Tests.CloudRun;
@@ -165,13 +167,19 @@ namespace CloudPrinter.Tests
         }
 
         [Fact]
-        public void CustomText_IsPrintedAsItIs()
+        public void CustomText_IsPrintedAsItIsOnceOnTheCheckPrinter()
         {
-            using (var run = new CloudRun(Data(OneCheck(",'CUSTOMPRINTTEXT':'Happy hour at six'"))))
+            var text = "Happy hour at six" + string.Concat(Enumerable.Range(1, 80).Select(i => "\\nNotice line " + i));
+            using (var run = new CloudRun(Data(OneCheck(",'CUSTOMPRINTTEXT':'" + text + "'"))))
             {
                 run.StartProgram();
-                Assert.Contains("Happy hour at six", run.Printed("Kitchen", "Happy hour at six"));
+                var printed = run.Printed("Cashier", "Notice line 80");
+                Assert.Contains("Happy hour at six", printed);
+                Assert.Contains("Notice line 80", printed);
                 Assert.True(Until(() => run.ServerOutput.Contains("PRINTDONE 5")));
+                Thread.Sleep(3000);
+                Assert.Single(Regex.Matches(run.ServerOutput, "PRINTDONE 5"));
+                Assert.False(File.Exists("/var/tmp/printers/Kitchen.ps"));
             }
         }
 
