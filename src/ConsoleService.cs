@@ -375,14 +375,16 @@ namespace CloudPrinter
                                             }
 
                                             if (string.IsNullOrEmpty(printer)) continue;
+                                            bool printerMissing = false;
                                             for (int p = 0; p < printer.Split(',').ToList().Count; p++)
                                             {
                                                 if (!printers.Contains(printer.Split(',').ToList()[p]))
                                                 {
                                                     log("Printer name (" + printer.Split(',').ToList()[p] + ") was not defined in this operating system");
-                                                    continue;
+                                                    printerMissing = true;
                                                 }
                                             }
+                                            if (printerMissing) continue;
 
                                             if (type == -1 ? (bool?)check[0][C_FATURAKES] != true : false) continue;
                                             if (type == 0 ? (int?)check[0][C_DIRTY] != 0 : false) continue;
@@ -860,7 +862,7 @@ namespace CloudPrinter
                         if(httpResponse.ResponseUri.ToString().Contains("/Login") && httpResponse?.StatusCode == HttpStatusCode.Forbidden)
                         {
                             log("403 Forbidden");
-                            Thread.ResetAbort();
+                            if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0) Thread.ResetAbort();
                         }
                         using (Stream data = httpResponse.GetResponseStream())
                         using (var reader = new StreamReader(data))
@@ -939,7 +941,7 @@ namespace CloudPrinter
                 Program.stopProgram = true;
                 LastLogin = DateTime.Parse("2000-01-01");
                 log("Login failed because credentials was wrong !!!!!!!!!!");
-                log(loginString);
+                log(loginString ?? "null");
                 return false;
             }
 
