@@ -92,7 +92,7 @@ namespace CloudPrinter
 
             new Thread(() =>
             {
-                int memoryTimerString = 0;
+                int lastItemsHashCode = 0;
                 while (true)
                 {
                     try
@@ -105,10 +105,10 @@ namespace CloudPrinter
                             if (itemsString?.IndexOf(C_FISCOUNTER) > 0)
                             {
                                 int thisHashCode = itemsString.GetHashCode();
-                                if (thisHashCode != memoryTimerString)
+                                if (thisHashCode != lastItemsHashCode)
                                 {
                                     itemsQueue.Enqueue(itemsString);
-                                    memoryTimerString = thisHashCode;
+                                    lastItemsHashCode = thisHashCode;
                                     i = 1;
                                 }
                             }
@@ -156,8 +156,8 @@ namespace CloudPrinter
             FRX_ORDER_PATH = BASEDIR + "PosOrderRoll.frx";
             FRX_INVOICE_PATH = BASEDIR + "PosInvoice.frx";
 
-            string defaultCreadentialsPath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + "/Credentials.txt";
-            if (!File.Exists(CREDENTIALSPATH) && File.Exists(defaultCreadentialsPath)) File.Copy(defaultCreadentialsPath, CREDENTIALSPATH);
+            string defaultCredentialsPath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + "/Credentials.txt";
+            if (!File.Exists(CREDENTIALSPATH) && File.Exists(defaultCredentialsPath)) File.Copy(defaultCredentialsPath, CREDENTIALSPATH);
         }
 
         static readonly byte[] key = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
@@ -426,14 +426,14 @@ namespace CloudPrinter
                                             }
                                             if (payments.Count < 1) payments.Add(JObject.Parse(@"{ ""CHECKID"": 1, ""PAYMENT_DEPARTMENTNAME"":"""",""PAYMENT_CURCODE"":"""",""CURRENCYRATE"":1.0,""PAYMENT"":0.00,""PAYMENT_LOCAL"":0.00 }"));
 
-                                            JArray tenant = new JArray();
+                                            JArray parkGuests = new JArray();
                                             if (data.Count() > 3)
                                             {
                                                 for (int i = 0; i < data[3].Count(); i++)
                                                     if ((int?)data[3][i][C_FISCOUNTER] == (int?)check[0][C_FISCOUNTER])
-                                                        tenant.Add(data[3][i]);
+                                                        parkGuests.Add(data[3][i]);
                                             }
-                                            if (tenant.Count < 1) tenant.Add(JObject.Parse(@"{""DEPARTMENTNAME"":""Giriş"",""POSCARD_FULLNAME"":""Münferit"",""CHECKDATE"":""2023-12-28 00:00:00.000"",""OPENTIME"":""2023-12-29 14:39:20.200"",""CHECKID"":29,""WAITERNAME"":""SampleWaiter"",""PRODUCTNAME"":null,""LINE_NET_TOTAL"":null,""RATECODE_CTOTAL"":null,""RATECODE_CURRATE"":1,""RATECODE_CURRENCYCODE"":""TRY"",""CARDNO"":""2A858F14-D0E0-4DBF-8B97-BD6E20E6B32A"",""GUESTNAME"":""NONAME"",""POSCARD_TYPE"":9}"));
+                                            if (parkGuests.Count < 1) parkGuests.Add(JObject.Parse(@"{""DEPARTMENTNAME"":""Giriş"",""POSCARD_FULLNAME"":""Münferit"",""CHECKDATE"":""2023-12-28 00:00:00.000"",""OPENTIME"":""2023-12-29 14:39:20.200"",""CHECKID"":29,""WAITERNAME"":""SampleWaiter"",""PRODUCTNAME"":null,""LINE_NET_TOTAL"":null,""RATECODE_CTOTAL"":null,""RATECODE_CURRATE"":1,""RATECODE_CURRENCYCODE"":""TRY"",""CARDNO"":""2A858F14-D0E0-4DBF-8B97-BD6E20E6B32A"",""GUESTNAME"":""NONAME"",""POSCARD_TYPE"":9}"));
 
                                             JObject tojObject = new JObject();
                                             tojObject["dataset1"] = check;
@@ -443,7 +443,7 @@ namespace CloudPrinter
                                             tojObject["dataset5"] = new JArray();
                                             tojObject["dataset6"] = new JArray();
                                             tojObject["dataset7"] = new JArray();
-                                            tojObject["dataset8"] = tenant;
+                                            tojObject["dataset8"] = parkGuests;
                                             if (type == -1)
                                             {
                                                 tojObject["dataset5"] = JArray.Parse((string)check[0]["JSON_INVOICE"]);
@@ -514,7 +514,7 @@ namespace CloudPrinter
                                                                     {
                                                                         using (var invoiceLineVatDataTable = ds.Tables["dataset7"])
                                                                         {
-                                                                            using (var promotionGuestsDataTable = ds.Tables["dataset8"])
+                                                                            using (var parkGuestsDataTable = ds.Tables["dataset8"])
                                                                             {
                                                                                 using (FastReport.Report fastReport = new FastReport.Report())
                                                                                 {
@@ -526,7 +526,7 @@ namespace CloudPrinter
                                                                                     fastReport.RegisterData(detailDataTable, "detail");
                                                                                     fastReport.RegisterData(paymentsDataTable, "payments");
                                                                                     fastReport.RegisterData(tenantDataTable, "tenant");
-                                                                                    fastReport.RegisterData(promotionGuestsDataTable, "parkguests");
+                                                                                    fastReport.RegisterData(parkGuestsDataTable, "parkguests");
                                                                                     if (type == -1)
                                                                                     {
                                                                                         fastReport.RegisterData(invoiceDataTable, "invoice");
@@ -718,16 +718,16 @@ namespace CloudPrinter
         {
             if ((logs ?? "").Length > 100000) logs = "";
             if (logs == null) logs = "";
-            var translatedLog = "(" + DateTime.Now.ToString("HH:mm:ss") + ") " + log;
+            var timedLog = "(" + DateTime.Now.ToString("HH:mm:ss") + ") " + log;
             if (logs.EndsWith(log))
             {
                 var logsList = logs.Split('\n');
-                logsList[logsList.Length - 1] = translatedLog;
+                logsList[logsList.Length - 1] = timedLog;
                 logs = string.Join("\n", logsList);
             }
             else
             {
-                logs += "\n" + translatedLog;
+                logs += "\n" + timedLog;
             }
             try
             {
@@ -740,7 +740,7 @@ namespace CloudPrinter
 
         public bool ResetFrx(string path)
         {
-            string frxpath = null;
+            string frxText = null;
 
             var pieces = path.Replace('\\', '/').Split('/');
             var fileName = pieces.Last();
@@ -749,13 +749,13 @@ namespace CloudPrinter
             {
                 try
                 {
-                    frxpath = client.DownloadString("https://report.vallalix.example/Reports/" + Instance.hotelid + "/" + fileName);
+                    frxText = client.DownloadString("https://report.vallalix.example/Reports/" + Instance.hotelid + "/" + fileName);
                 }
                 catch
                 {
                     try
                     {
-                        frxpath = client.DownloadString("https://report.vallalix.example/Reports/" + fileName);
+                        frxText = client.DownloadString("https://report.vallalix.example/Reports/" + fileName);
                     }
                     catch
                     {
@@ -764,10 +764,10 @@ namespace CloudPrinter
                 }
             }
 
-            if (frxpath != null)
+            if (frxText != null)
             {
                 if (File.Exists(path)) File.Move(path, path.Insert(path.LastIndexOf('.'), DateTime.Now.ToString("yyyyMMddHHmm")));
-                File.WriteAllText(path, frxpath);
+                File.WriteAllText(path, frxText);
                 return true;
             }
             return false;
@@ -787,7 +787,7 @@ namespace CloudPrinter
 
         public string post(string requestBody, string urlPostFix)
         {
-            string requestString = null;
+            string responseString = null;
 
             if (ENDPOINTURL.StartsWith("https"))
             {
@@ -838,7 +838,7 @@ namespace CloudPrinter
                     xNotifyResponse = postResponse.Headers["x-notifytime"];
                     using (StreamReader reader = new StreamReader(postResponse.GetResponseStream(), encg))
                     {
-                        requestString = reader.ReadToEnd();
+                        responseString = reader.ReadToEnd();
                     }
                     postResponse.Close();
                 }
@@ -867,7 +867,7 @@ namespace CloudPrinter
                         using (Stream data = httpResponse.GetResponseStream())
                         using (var reader = new StreamReader(data))
                         {
-                            requestString = reader.ReadToEnd();
+                            responseString = reader.ReadToEnd();
                         }
                         httpResponse.Close();
                     }
@@ -883,7 +883,7 @@ namespace CloudPrinter
                 xNotifyTime =  xNotifyResponseDatetime.ToString("yyyy-MM-dd HH:mm:ss.fff");
             }
 
-            return requestString;
+            return responseString;
         }
 
 
@@ -915,10 +915,10 @@ namespace CloudPrinter
                 if (FirstLogin)
                 {
                     log("Pos version: " + (POSVERSION ?? "null"));
-                    var getPrinterType = (byte?)tenancyObject?["POS_CHECKPRINTER_TYPE"];
-                    log("Pos Check Printer:" + (getPrinterType == 3 ? "A43C" : getPrinterType == 2 ? "Slip" : "Roll"));
+                    var checkPrinterType = (byte?)tenancyObject?["POS_CHECKPRINTER_TYPE"];
+                    log("Pos Check Printer:" + (checkPrinterType == 3 ? "A43C" : checkPrinterType == 2 ? "Slip" : "Roll"));
                     FRX_CHECK_PATH =
-                        getPrinterType == 3 ? FRX_CHECK_A43C_PATH : getPrinterType == 2 ? FRX_CHECK_SLIP_PATH : FRX_CHECK_ROLL_PATH;
+                        checkPrinterType == 3 ? FRX_CHECK_A43C_PATH : checkPrinterType == 2 ? FRX_CHECK_SLIP_PATH : FRX_CHECK_ROLL_PATH;
                     FirstLogin = false;
                 }
 
