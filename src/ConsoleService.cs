@@ -132,8 +132,7 @@ namespace CloudPrinter
                         catch { }
                     }
                 }
-            })
-            { }.Start();
+            }).Start();
 
             printers.Add("");
             for (int i = 0; i < PrinterSettings.InstalledPrinters.Count; i++)
@@ -376,18 +375,18 @@ namespace CloudPrinter
 
                                             if (string.IsNullOrEmpty(printer)) continue;
                                             bool printerMissing = false;
-                                            for (int p = 0; p < printer.Split(',').ToList().Count; p++)
+                                            for (int p = 0; p < printer.Split(',').Length; p++)
                                             {
-                                                if (!printers.Contains(printer.Split(',').ToList()[p]))
+                                                if (!printers.Contains(printer.Split(',')[p]))
                                                 {
-                                                    log("Printer name (" + printer.Split(',').ToList()[p] + ") was not defined in this operating system");
+                                                    log("Printer name (" + printer.Split(',')[p] + ") was not defined in this operating system");
                                                     printerMissing = true;
                                                 }
                                             }
                                             if (printerMissing) continue;
 
-                                            if (type == -1 ? (bool?)check[0][C_FATURAKES] != true : false) continue;
-                                            if (type == 0 ? (int?)check[0][C_DIRTY] != 0 : false) continue;
+                                            if (type == -1 && (bool?)check[0][C_FATURAKES] != true) continue;
+                                            if (type == 0 && (int?)check[0][C_DIRTY] != 0) continue;
 
                                             JArray detail = new JArray();
                                             for (int i = 0; i < data[1].Count(); i++)
@@ -412,7 +411,7 @@ namespace CloudPrinter
                                                         }
                                                     }
                                                     if (type == -1 || type == 0) detail.Add(detailItem);
-                                                    else if (printerLocations.Contains(type.ToString()) ? (bool?)detailItem[C_GONDERILDI] != true : false) detail.Add(detailItem);
+                                                    else if (printerLocations.Contains(type.ToString()) && (bool?)detailItem[C_GONDERILDI] != true) detail.Add(detailItem);
                                                 }
                                             }    
                                             if (detail.Count() == 0) continue;
@@ -516,7 +515,7 @@ namespace CloudPrinter
                                                                         {
                                                                             using (var parkGuestsDataTable = ds.Tables["dataset8"])
                                                                             {
-                                                                                using (FastReport.Report fastReport = new FastReport.Report())
+                                                                                using (Report fastReport = new Report())
                                                                                 {
                                                                                     var kopyaMi = (bool)check[0]["DOSMODE"];
                                                                                     var checkPrinterType = (int?)check[0]["POS_CHECKPRINTER_TYPE"];
@@ -561,7 +560,7 @@ namespace CloudPrinter
                                                                                             for (int i = 0; i < count; i++)
                                                                                             {
                                                                                                 loop = (i % printerCount);
-                                                                                                printer = results[loop].ToString();
+                                                                                                printer = results[loop];
                                                                                                 fastReport.PrintSettings.Printer = printer;
                                                                                                 fastReport.PrintSettings.PageNumbers = (i + 1).ToString();
                                                                                                 fastReport.PrintPrepared();
@@ -614,7 +613,7 @@ namespace CloudPrinter
                     }
 
 
-                    int now = int.Parse(DateTime.Now.ToString("ss"));
+                    int now = DateTime.Now.Second;
                     if (WebSocketActive && ws != null && now % 30 == 0)
                     {
                         if (!ws.Ping())
@@ -799,8 +798,7 @@ namespace CloudPrinter
                 ServicePointManager.DefaultConnectionLimit = 9999;
             }
 
-            WebRequest wReq = WebRequest.Create(ENDPOINTURL + urlPostFix);
-            HttpWebRequest httpPostRequest = (HttpWebRequest)wReq;
+            HttpWebRequest httpPostRequest = (HttpWebRequest)WebRequest.Create(ENDPOINTURL + urlPostFix);
             httpPostRequest.Host = ENDPOINTURL.Replace("https://", "").Replace("http://", "").Split('/')[0];
             httpPostRequest.AutomaticDecompression = DecompressionMethods.GZip;
             httpPostRequest.AllowAutoRedirect = true;
@@ -828,7 +826,6 @@ namespace CloudPrinter
                 }
             }
 
-            Encoding encg = Encoding.GetEncoding("utf-8");
             string xNotifyResponse = null;
             try
             {
@@ -836,7 +833,7 @@ namespace CloudPrinter
                 using (HttpWebResponse postResponse = (HttpWebResponse)httpPostRequest.GetResponse())
                 {
                     xNotifyResponse = postResponse.Headers["x-notifytime"];
-                    using (StreamReader reader = new StreamReader(postResponse.GetResponseStream(), encg))
+                    using (StreamReader reader = new StreamReader(postResponse.GetResponseStream(), Encoding.UTF8))
                     {
                         responseString = reader.ReadToEnd();
                     }
@@ -905,7 +902,7 @@ namespace CloudPrinter
             }
             catch { }
 
-            if (loginResult != null ? (bool?)loginResult["Success"] == true : false)
+            if (loginResult != null && (bool?)loginResult["Success"] == true)
             {
                 LastLogin = DateTime.UtcNow;
                 tenancyObject = (JObject)loginResult?["Tenancy"];
@@ -972,7 +969,7 @@ namespace CloudPrinter
             {
                 using (ICryptoTransform desEncrypt = desCSP.CreateEncryptor(key, iv))
                 {
-                    byte[] buffer = System.Text.Encoding.Unicode.GetBytes(text);
+                    byte[] buffer = Encoding.Unicode.GetBytes(text);
                     return Convert.ToBase64String(desEncrypt.TransformFinalBlock(buffer, 0, buffer.Length));
                 }
             }
@@ -985,7 +982,7 @@ namespace CloudPrinter
                 using (ICryptoTransform desEncrypt = desCSP.CreateDecryptor(key, iv))
                 {
                     byte[] buffer = Convert.FromBase64String(text);
-                    return System.Text.Encoding.Unicode.GetString(desEncrypt.TransformFinalBlock(buffer, 0, buffer.Length));
+                    return Encoding.Unicode.GetString(desEncrypt.TransformFinalBlock(buffer, 0, buffer.Length));
                 }
             }
         }
@@ -1002,7 +999,7 @@ namespace CloudPrinter
 
                 ServiceDepIDS = ServiceDepIDS.Replace(",", "&deps=");
 
-                ws = new WebSocketSharp.WebSocket("wss://posws.svc.zentatorweb.example/"
+                ws = new WebSocket("wss://posws.svc.zentatorweb.example/"
                 + "check-notification?hotelid=" + tenantText + "&deps=" + ServiceDepIDS, new string[0]);
                 ws.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
 
@@ -1063,8 +1060,7 @@ namespace CloudPrinter
                 }
                 else
                 {
-                    JArray wssDetails = new JArray();
-                    wssDetails = (JArray)wsObject["req"]["DATA"]["DETAILS"];
+                    JArray wssDetails = (JArray)wsObject["req"]["DATA"]["DETAILS"];
                     if (wssDetails != null && wssDetails.Count() > 0)
                     {
                         log("SİPARİŞ YAZDIRILACAK");
