@@ -8,7 +8,7 @@ using static CloudPrinter.Tests.CloudRun;
 
 namespace CloudPrinter.Tests
 {
-    // One test a job of ../shared/JOBS.md, each through CloudPrinter.exe and the cloud stand-in.
+    // One test a job, each through CloudPrinter.exe and the cloud stand-in.
     public class JobTests
     {
         const string NoChecks = "[[],[],[],[]]";
